@@ -1,0 +1,12 @@
+using System;
+
+namespace SybeRo
+{
+    internal class ProxyAuthenticationFailedException : Exception
+    {
+        public ProxyAuthenticationFailedException()
+            : base()
+        {
+        }
+    }
+}

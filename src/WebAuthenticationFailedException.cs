@@ -1,0 +1,12 @@
+using System;
+
+namespace SybeRo
+{
+    internal class WebAuthenticationFailedException : Exception
+    {
+        public WebAuthenticationFailedException()
+            : base()
+        {
+        }
+    }
+}
