@@ -222,6 +222,12 @@ namespace SybeRo
             {
                 throw new ProxyAuthenticationFailedException();
             }
+
+            // отказ пользователя в проверке сертификата приходит внутри WebException
+            if (ex.GetBaseException() is UserCanceledException)
+            {
+                throw new UserCanceledException();
+            }
         }
 
         private HttpWebRequest InitializeDetailedViewRequest(HttpWebRequest request)
@@ -366,6 +372,7 @@ namespace SybeRo
             }
 
             HttpWebResponse response = GetResponse(request);
+            response.Close();
 
             HttpWebRequest r = CreateHttpWebRequest(response.Headers[HttpResponseHeader.Location]);
 
