@@ -18,20 +18,18 @@ namespace SybeRo.Tests
         private readonly List<Form> _answered = new List<Form>();
         private Thread _thread;
 
-        public string Error { get; private set; }
-
         public bool Running { get { return _thread.IsAlive; } }
 
         internal static Session Start(string userName, string password, bool trusted, bool keepSettings = false,
-            string loginUrl = null, int updateInterval = 30, bool proxy = false)
+            int updateInterval = 30, bool proxy = false)
         {
             AppDomain domain = AppDomain.CreateDomain("SybeRo", null, AppDomain.CurrentDomain.SetupInformation);
             Session session = (Session)domain.CreateInstanceAndUnwrap(typeof(Session).Assembly.FullName, typeof(Session).FullName);
-            session.Run(userName, password, trusted, keepSettings, loginUrl, updateInterval, proxy);
+            session.Run(userName, password, trusted, keepSettings, updateInterval, proxy);
             return session;
         }
 
-        public void Run(string userName, string password, bool trusted, bool keepSettings, string loginUrl, int updateInterval, bool proxy)
+        public void Run(string userName, string password, bool trusted, bool keepSettings, int updateInterval, bool proxy)
         {
             Properties.Settings settings = Properties.Settings.Default;
             if (!keepSettings)
@@ -49,7 +47,6 @@ namespace SybeRo.Tests
             {
                 settings.TrustedIssuers = new List<string> { Security.GetHash(Issuer) };
             }
-            settings["LoginUrl"] = loginUrl ?? settings.LoginUrl;
             settings["UpdateInterval"] = updateInterval;
             if (proxy)
             {
@@ -62,9 +59,9 @@ namespace SybeRo.Tests
                 {
                     typeof(Program).GetMethod("Main", Private).Invoke(null, null);
                 }
-                catch (TargetInvocationException ex)
+                catch (TargetInvocationException)
                 {
-                    Error = ex.InnerException.ToString();
+                    // the program ended with an error; the test sees that in its tray
                 }
             });
             _thread.SetApartmentState(ApartmentState.STA);
@@ -130,11 +127,6 @@ namespace SybeRo.Tests
         {
             Menu(1);
             return _thread.Join(10000) && Checker == null;
-        }
-
-        public bool WaitForEnd()
-        {
-            return _thread.Join(30000);
         }
 
         public void Dispose()
