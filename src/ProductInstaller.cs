@@ -50,7 +50,7 @@ namespace SybeRo
             rk = GetKey(rk, "Windows");
             rk = GetKey(rk, "CurrentVersion");
             rk = GetKey(rk, "Run");
-            rk.DeleteValue(assembly.GetName().Name);
+            rk.DeleteValue(assembly.GetName().Name, false);
         }
 
         private static RegistryKey GetKey(RegistryKey registryKey, string keyName)

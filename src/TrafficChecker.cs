@@ -128,7 +128,15 @@ namespace SybeRo
 
         private void Timer_Tick(object sender, EventArgs e)
         {
-            UpdateIncomingTrafficAmount();
+            // ошибка сети не должна завершать программу: следующая проверка по таймеру
+            try
+            {
+                UpdateIncomingTrafficAmount();
+            }
+            catch (WebException ex)
+            {
+                Logger.WriteError(ex);
+            }
         }
 
         private void NotificationMenuGetDataNow_Click(object sender, EventArgs e)
@@ -184,9 +192,15 @@ namespace SybeRo
         {
             HttpWebRequest request = AuthenticateWebUser();
             request = InitializeDetailedViewRequest(request);
+            if (request == null)
+            {
+                // на странице статистики ещё нет ссылки за текущий месяц
+                return "Нет данных за текущий месяц.";
+            }
             HttpWebResponse response = GetResponse(request);
 
             string html = new StreamReader(response.GetResponseStream()).ReadToEnd();
+            response.Close();
 
             const string regExpTrafficCaption = @"[\d,.]+\s*mb";
             Match m = Regex.Match(HttpUtility.HtmlDecode(html), regExpTrafficCaption, RegexOptions.IgnoreCase);
@@ -236,6 +250,7 @@ namespace SybeRo
             HttpWebResponse response = GetResponse(request);
 
             string html = new StreamReader(response.GetResponseStream()).ReadToEnd();
+            response.Close();
 
             string singleQuote = "singleQuote";
             string doubleQuote = "doubleQuote";
@@ -261,7 +276,7 @@ namespace SybeRo
                 }
 
                 Uri uri = request.RequestUri;
-                string absoluteLink = uri.Scheme + "://" + uri.Host + "/" + link;
+                string absoluteLink = uri.GetLeftPart(UriPartial.Authority) + "/" + link.TrimStart('/');
 
                 t = CreateHttpWebRequest(absoluteLink);
                 t.Headers[HttpRequestHeader.Cookie] = request.Headers[HttpRequestHeader.Cookie];
@@ -327,7 +342,8 @@ namespace SybeRo
         private static List<string> SplitCookiesFromResponse(string cookies)
         {
             string cookieValueGroupName = "cookieValue";
-            string regExpCookieValue = string.Format(CultureInfo.InvariantCulture, @"(?:^|,)(?<{0}>[^;]*)(?:;|$)", cookieValueGroupName);
+            // cookie начинается с имени и "=", поэтому запятая в дате expires их не разделяет
+            string regExpCookieValue = string.Format(CultureInfo.InvariantCulture, @"(?:^|,)\s*(?<{0}>[^;,=\s]+=[^;,]*)", cookieValueGroupName);
 
             MatchCollection matches = Regex.Matches(cookies, regExpCookieValue);
             List<string> t = new List<string>();
@@ -363,7 +379,10 @@ namespace SybeRo
 
             try
             {
-                request.GetRequestStream().Write(byteArray, 0, byteArray.Length);
+                using (Stream requestStream = request.GetRequestStream())
+                {
+                    requestStream.Write(byteArray, 0, byteArray.Length);
+                }
             }
             catch (WebException ex)
             {
@@ -374,13 +393,13 @@ namespace SybeRo
             HttpWebResponse response = GetResponse(request);
             response.Close();
 
-            HttpWebRequest r = CreateHttpWebRequest(response.Headers[HttpResponseHeader.Location]);
-
-            List<string> cookies = SplitCookiesFromResponse(response.Headers[HttpResponseHeader.SetCookie]);
+            List<string> cookies = SplitCookiesFromResponse(response.Headers[HttpResponseHeader.SetCookie] ?? string.Empty);
             if (cookies.Count < 2)
             {
                 throw new WebAuthenticationFailedException();
             }
+
+            HttpWebRequest r = CreateHttpWebRequest(response.Headers[HttpResponseHeader.Location]);
 
             r.Headers[HttpRequestHeader.Cookie] = JoinCookiesForRequest(cookies);
 

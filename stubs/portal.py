@@ -2,19 +2,22 @@
 """Stand-in for the ISP's account portal that SybeRo signs in to (the real one can't be had here).
 
 HTTPS, HTTP/1.0, one connection a request. POST /login_user.htms checks LOGIN and PASSWD against
-portal.data; the statistics page links every month of the account's traffic up to now; a month page
-sums that account's records of the month. portal.data is read on each request.
+portal.data (a wrong one gets the sign-in page again, with no redirect); the session cookie expires
+in an hour; the statistics page links each month that has traffic of the account; a month page sums
+that account's records of the month. portal.data is read on each request.
 Usage: portal.py CERT KEY [PORT]
 """
-import datetime
+import email.utils
 import http.server
 import os
 import secrets
 import ssl
 import sys
+import time
 import urllib.parse
 
 DATA = os.path.join(os.path.dirname(os.path.abspath(__file__)), "portal.data")
+LOGIN_PAGE = "<form method='post'>LOGIN PASSWD</form>"
 MONTHS = "Jan Feb Mar Apr May Jun Jul Aug Sep Oct Nov Dec".split()
 sessions = {}
 
@@ -32,12 +35,9 @@ def read_data():
     return accounts, traffic
 
 
-def months_up_to_now(first):
-    today = datetime.date.today()
-    year, month = map(int, first.split("-"))
-    while (year, month) <= (today.year, today.month):
-        yield "%04d-%02d" % (year, month), "%s-%04d" % (MONTHS[month - 1], year)
-        year, month = (year + 1, 1) if month == 12 else (year, month + 1)
+def month_text(month):
+    year, number = month.split("-")
+    return "%s-%s" % (MONTHS[int(number) - 1], year)
 
 
 class Handler(http.server.BaseHTTPRequestHandler):
@@ -71,24 +71,24 @@ class Handler(http.server.BaseHTTPRequestHandler):
         if login in accounts and accounts[login] == password:
             token = secrets.token_hex(16)
             sessions[token] = login
-            return self.answer(302, headers=[("Set-Cookie", "SESSION=%s; path=/" % token),
+            expires = email.utils.formatdate(time.time() + 3600, usegmt=True)
+            return self.answer(302, headers=[("Set-Cookie", "SESSION=%s; expires=%s; path=/" % (token, expires)),
                                              ("Set-Cookie", "LOGIN=%s; path=/" % login),
                                              ("Location", self.url("statistics.htms"))])
-        self.answer(302, headers=[("Set-Cookie", "SESSION=; path=/"),
-                                  ("Location", self.url("login_user.htms"))])
+        self.answer(200, LOGIN_PAGE, [("Set-Cookie", "SESSION=; expires=Thu, 01 Jan 1970 00:00:00 GMT; path=/")])
 
     def do_GET(self):
         parts = urllib.parse.urlsplit(self.path)
         login = self.session_login()
         if parts.path == "/login_user.htms":
-            return self.answer(200, "<form method='post'>LOGIN PASSWD</form>")
+            return self.answer(200, LOGIN_PAGE)
         if login is None:
             return self.answer(302, headers=[("Location", self.url("login_user.htms"))])
         _, traffic = read_data()
         mine = [(month, mb) for who, month, mb in traffic if who == login]
         if parts.path == "/statistics.htms":
-            first = min([month for month, _ in mine] + [datetime.date.today().strftime("%Y-%m")])
-            links = "".join('<li><a href="month.htms?m=%s">%s</a></li>' % link for link in months_up_to_now(first))
+            links = "".join('<li><a href="month.htms?m=%s">%s</a></li>' % (month, month_text(month))
+                            for month in sorted(set(month for month, _ in mine)))
             return self.answer(200, "<html><body><h1>%s</h1><ul>%s</ul></body></html>" % (login, links))
         if parts.path == "/month.htms":
             month = urllib.parse.parse_qs(parts.query).get("m", [""])[0]

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -19,9 +20,11 @@ namespace SybeRo.Tests
         private const string Certificate = "Ошибка серверного сертификата";
         private const string Canceled = "Отменено пользователем.";
         private const string Figure = "1,234.56 MB";
+        private const string NoData = "Нет данных за текущий месяц.";
 
         private readonly string _portalData;
         private readonly string _originalData;
+        private readonly string _account;
 
         public JobTests()
         {
@@ -33,8 +36,9 @@ namespace SybeRo.Tests
             _portalData = Path.Combine(dir.FullName, "stubs", "portal.data");
             _originalData = File.ReadAllText(_portalData);
             // last month's record has another figure: the link to this month must be the one followed
-            File.AppendAllText(_portalData, string.Format(CultureInfo.InvariantCulture,
-                "account {0} {1}\ntraffic {0} {2:yyyy-MM-dd} 999\n", Login, Password, DateTime.Today.AddMonths(-1)));
+            _account = string.Format(CultureInfo.InvariantCulture,
+                "account {0} {1}\ntraffic {0} {2:yyyy-MM-dd} 999\n", Login, Password, DateTime.Today.AddMonths(-1));
+            File.AppendAllText(_portalData, _account);
             AddTraffic(1234.56m);
         }
 
@@ -52,12 +56,14 @@ namespace SybeRo.Tests
         [Fact]
         public void CheckTraffic_ShowsThisMonthsFigure_AndAgainOnCheckNow()
         {
+            // no traffic yet this month: the statistics page has no link for it
+            File.WriteAllText(_portalData, _originalData + _account);
             using (Session session = Session.Start(Login, Password, true))
             {
-                Assert.Equal(Figure, session.WaitForTray(Figure));
-                AddTraffic(100);
+                Assert.Equal(NoData, session.WaitForTray(NoData));
+                AddTraffic(1234.56m);
                 session.Menu(0);
-                Assert.Equal("1,334.56 MB", session.WaitForTray("1,334.56 MB"));
+                Assert.Equal(Figure, session.WaitForTray(Figure));
             }
         }
 
@@ -140,9 +146,17 @@ namespace SybeRo.Tests
         [Fact]
         public void PeriodicCheck_RepeatsEveryUpdateInterval()
         {
+            string log = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), Logger.FileName);
+            File.Delete(log);
             using (Session session = Session.Start(Login, Password, true, updateInterval: 1))
             {
                 Assert.Equal(Figure, session.WaitForTray(Figure));
+                // the portal can't be reached at the first tick: logged, and the next tick works again
+                session.Set("LoginUrl", "https://portal.example:1/login_user.htms");
+                Thread.Sleep(TimeSpan.FromSeconds(65));
+                Assert.True(session.Running);
+                Assert.Contains("WebException", File.ReadAllText(log));
+                session.Set("LoginUrl", "https://portal.example/login_user.htms");
                 AddTraffic(100);
                 Assert.Equal("1,334.56 MB", session.WaitForTray("1,334.56 MB", 90));
             }
@@ -189,21 +203,25 @@ namespace SybeRo.Tests
                 run.SetValue("SybeRo", exe);
             }
 
-            Assert.Equal(0, Run(Path.GetDirectoryName(exe), "/usr/lib/mono/4.5/installutil.exe /u SybeRo.exe"));
+            Assert.DoesNotContain("Can not", Run(Path.GetDirectoryName(exe), "/usr/lib/mono/4.5/installutil.exe /u SybeRo.exe"));
 
             using (RegistryKey run = Registry.CurrentUser.OpenSubKey(runKey))
             {
                 Assert.Null(run.GetValue("SybeRo"));
             }
             Assert.False(File.Exists(log));
+            // the value is gone already: uninstall still succeeds
+            Assert.DoesNotContain("Can not", Run(Path.GetDirectoryName(exe), "/usr/lib/mono/4.5/installutil.exe /u SybeRo.exe"));
         }
 
-        private static int Run(string dir, string arguments)
+        /// <summary>Runs mono with the arguments; returns its error output (Mono's installutil reports a failure there only).</summary>
+        private static string Run(string dir, string arguments)
         {
-            using (Process process = Process.Start(new ProcessStartInfo("mono", arguments) { WorkingDirectory = dir, UseShellExecute = false }))
+            ProcessStartInfo start = new ProcessStartInfo("mono", arguments) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true };
+            using (Process process = Process.Start(start))
             {
                 Assert.True(process.WaitForExit(60000));
-                return process.ExitCode;
+                return process.StandardError.ReadToEnd();
             }
         }
 

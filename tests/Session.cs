@@ -85,6 +85,11 @@ namespace SybeRo.Tests
             return value is List<string> ? string.Join(",", (List<string>)value) : (string)value;
         }
 
+        public void Set(string name, object value)
+        {
+            Properties.Settings.Default[name] = value;
+        }
+
         /// <summary>Waits for the tray's text to become <paramref name="expected"/>; returns the last text seen.</summary>
         public string WaitForTray(string expected, int seconds = 30)
         {
