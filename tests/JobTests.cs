@@ -152,11 +152,12 @@ namespace SybeRo.Tests
             {
                 Assert.Equal(Figure, session.WaitForTray(Figure));
                 // the portal can't be reached at the first tick: logged, and the next tick works again
-                session.Set("LoginUrl", "https://portal.example:1/login_user.htms");
+                string loginUrl = session.Setting("LoginUrl");
+                session.Set("LoginUrl", loginUrl.Replace("portal.example/", "portal.example:1/"));
                 Thread.Sleep(TimeSpan.FromSeconds(65));
                 Assert.True(session.Running);
                 Assert.Contains("WebException", File.ReadAllText(log));
-                session.Set("LoginUrl", "https://portal.example/login_user.htms");
+                session.Set("LoginUrl", loginUrl);
                 AddTraffic(100);
                 Assert.Equal("1,334.56 MB", session.WaitForTray("1,334.56 MB", 90));
             }
@@ -203,7 +204,8 @@ namespace SybeRo.Tests
                 run.SetValue("SybeRo", exe);
             }
 
-            Assert.DoesNotContain("Can not", Run(Path.GetDirectoryName(exe), "/usr/lib/mono/4.5/installutil.exe /u SybeRo.exe"));
+            const string uninstall = "/usr/lib/mono/4.5/installutil.exe /u SybeRo.exe";
+            Assert.DoesNotContain("Can not", Run(Path.GetDirectoryName(exe), uninstall));
 
             using (RegistryKey run = Registry.CurrentUser.OpenSubKey(runKey))
             {
@@ -211,7 +213,7 @@ namespace SybeRo.Tests
             }
             Assert.False(File.Exists(log));
             // the value is gone already: uninstall still succeeds
-            Assert.DoesNotContain("Can not", Run(Path.GetDirectoryName(exe), "/usr/lib/mono/4.5/installutil.exe /u SybeRo.exe"));
+            Assert.DoesNotContain("Can not", Run(Path.GetDirectoryName(exe), uninstall));
         }
 
         /// <summary>Runs mono with the arguments; returns its error output (Mono's installutil reports a failure there only).</summary>
