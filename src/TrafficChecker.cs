@@ -68,7 +68,7 @@ namespace SybeRo
             _timer.Start();
         }
 
-        private bool ValidateServerCertificate(object sender, X509Certificate certification, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
+        private bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
             if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.None)
             {
@@ -84,7 +84,7 @@ namespace SybeRo
 
             bool res = false;
 
-            string issuer = certification.Issuer;
+            string issuer = certificate.Issuer;
             foreach (string trustedIssuer in _trustedIssuers)
             {
                 if (Security.IsMatch(issuer, trustedIssuer))
@@ -258,9 +258,8 @@ namespace SybeRo
             string regExpLink = string.Format(CultureInfo.InvariantCulture,
                 @"(?<=<a[^>]*href=)(?:(?<{0}>')|(?<{1}>""))?(?({0})[^']|(?({1})[^""]|[^\s>]))*(?({0})\k<{0}>|(?({1})\k<{1}>|\s))(?=[^>]*>\s*{2}\s*</a>)",
                 singleQuote, doubleQuote, linkDateFormat);
-            Regex r = new Regex(regExpLink, RegexOptions.IgnoreCase);
-            Match m = r.Match(html);
-            HttpWebRequest t = null;
+            Match m = Regex.Match(html, regExpLink, RegexOptions.IgnoreCase);
+            HttpWebRequest detailedViewRequest = null;
 
             if (m.Success)
             {
@@ -278,11 +277,11 @@ namespace SybeRo
                 Uri uri = request.RequestUri;
                 string absoluteLink = uri.GetLeftPart(UriPartial.Authority) + "/" + link.TrimStart('/');
 
-                t = CreateHttpWebRequest(absoluteLink);
-                t.Headers[HttpRequestHeader.Cookie] = request.Headers[HttpRequestHeader.Cookie];
+                detailedViewRequest = CreateHttpWebRequest(absoluteLink);
+                detailedViewRequest.Headers[HttpRequestHeader.Cookie] = request.Headers[HttpRequestHeader.Cookie];
             }
 
-            return t;
+            return detailedViewRequest;
         }
 
         private HttpWebRequest CreateHttpWebRequest(string url)
@@ -346,7 +345,7 @@ namespace SybeRo
             string regExpCookieValue = string.Format(CultureInfo.InvariantCulture, @"(?:^|,)\s*(?<{0}>[^;,=\s]+=[^;,]*)", cookieValueGroupName);
 
             MatchCollection matches = Regex.Matches(cookies, regExpCookieValue);
-            List<string> t = new List<string>();
+            List<string> cookieValues = new List<string>();
             foreach (Match match in matches)
             {
                 if (match.Success)
@@ -354,12 +353,12 @@ namespace SybeRo
                     Group group = match.Groups[cookieValueGroupName];
                     if (group.Success)
                     {
-                        t.Add(group.Value);
+                        cookieValues.Add(group.Value);
                     }
                 }
             }
 
-            return t;
+            return cookieValues;
         }
 
         private HttpWebRequest AuthenticateWebUser()
@@ -399,11 +398,11 @@ namespace SybeRo
                 throw new WebAuthenticationFailedException();
             }
 
-            HttpWebRequest r = CreateHttpWebRequest(response.Headers[HttpResponseHeader.Location]);
+            HttpWebRequest redirectRequest = CreateHttpWebRequest(response.Headers[HttpResponseHeader.Location]);
 
-            r.Headers[HttpRequestHeader.Cookie] = JoinCookiesForRequest(cookies);
+            redirectRequest.Headers[HttpRequestHeader.Cookie] = JoinCookiesForRequest(cookies);
 
-            return r;
+            return redirectRequest;
         }
 
         private void UpdateWebUserCredentials()
