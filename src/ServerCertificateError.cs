@@ -75,7 +75,7 @@ namespace SybeRo
             // 
             // _no
             // 
-            this._no.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+            this._no.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
             this._no.DialogResult = System.Windows.Forms.DialogResult.Cancel;
             this._no.Location = new System.Drawing.Point(474, 63);
             this._no.Name = "_no";
@@ -86,7 +86,7 @@ namespace SybeRo
             // 
             // _yes
             // 
-            this._yes.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+            this._yes.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
             this._yes.DialogResult = System.Windows.Forms.DialogResult.OK;
             this._yes.Location = new System.Drawing.Point(393, 63);
             this._yes.Name = "_yes";
@@ -97,7 +97,7 @@ namespace SybeRo
             // 
             // _rememberAnswer
             // 
-            this._rememberAnswer.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+            this._rememberAnswer.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
             this._rememberAnswer.AutoSize = true;
             this._rememberAnswer.Location = new System.Drawing.Point(15, 69);
             this._rememberAnswer.Name = "_rememberAnswer";
